@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ValteMex.Diagnostics.View
+{
+    public partial class IssuesGridView : UserControl
+    {
+        public IssuesGridView()
+        {
+        }
+    }
+}

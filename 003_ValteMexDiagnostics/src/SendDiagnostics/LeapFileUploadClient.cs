@@ -3,6 +3,7 @@ using ValteMex.Logging;
 using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -100,16 +101,19 @@ namespace ValteMex.Diagnostics.SendDiagnostics
             [MarshalAs(UnmanagedType.LPStr)] string pwzMimeProposed, uint dwMimeFlags, out uint ppwzMimeOut,
             uint dwReserverd);
 
-        private static string InitialUrlAddress => "http://vendor-portal.example";
+        /// <summary>
+        /// The four addresses of the drop service come from the application's settings.
+        /// </summary>
+        private static string InitialUrlAddress => ConfigurationManager.AppSettings["LeapFileInitialUrl"];
 
         private static string SwEmailSubmitUrlAddress =>
-            "https://exchange.leapfile.com/fts/drop/custom/upload/drop.do?CMD=1&ba=YOUR_DROP_BOX_ID";
+            ConfigurationManager.AppSettings["LeapFileEmailSubmitUrl"];
 
         private static string SwUserDataSubmitUrlAddress =>
-            "https://exchange.leapfile.com/fts/drop/custom/upload/drop.do?CMD=3";
+            ConfigurationManager.AppSettings["LeapFileUserDataSubmitUrl"];
 
         private static string SwUploadFileUrlAddress =>
-            "https://exchange.leapfile.com/fts/drop/custom/upload/drop.do?CMD=4&transferId=1";
+            ConfigurationManager.AppSettings["LeapFileUploadFileUrl"];
 
         public LeapFileSetting LeapFileSettings { get; }
 
@@ -300,6 +304,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
                         Log.Debug($"LeapFileUploadClient::PostFiles: File {pathsToFiles[i]} has header length of {headerBytes.Length} bytes.");
 
                         requestStream.Write(headerBytes, 0, headerBytes.Length);
+                        totalBytesUploaded += boundarybytes.Length + headerBytes.Length;
 
                         Log.Debug($"LeapFileUploadClient::PostFiles: Header for file {pathsToFiles[i]} has been written into request stream.");
 

@@ -42,7 +42,7 @@ namespace ValteMex.Diagnostics.Validation
         /// When WPF passes a BindingExpression instead of the value, this reads the bound property
         /// from the data item by reflection.
         /// </summary>
-        private object GetBoundValue(object value)
+        internal static object GetBoundValue(object value)
         {
             if (value is System.Windows.Data.BindingExpression expression)
             {

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
@@ -95,12 +96,13 @@ namespace ValteMex.Diagnostics.Extensions
         /// <summary>
         /// Runs the tasks in parallel. Each zip entry is written once, under a lock, since the stream
         /// is not thread-safe; a task that fails is logged and counted as finished. When the calling
-        /// thread leaves early (the run is aborted), the tasks still running store nothing more.
+        /// thread leaves early (the run is aborted), the tasks still running stop storing within one
+        /// buffer, before the caller closes the stream.
         /// </summary>
         protected void ExecuteTasksParallel(IEnumerable<TaskWrapper> tasks, ZipOutputStream zipOutputStream,
             ConcurrentDictionary<string, string> files, Dictionary<string, object> properties)
         {
-            var closed = false;
+            var stopped = new CancellationTokenSource();
             if (ProgressInfo != null) ProgressInfo.State = DiagnosticsState.Running;
 
             try
@@ -120,7 +122,7 @@ namespace ValteMex.Diagnostics.Extensions
 
                                 lock (zipOutputStream)
                                 {
-                                    if (closed)
+                                    if (stopped.IsCancellationRequested)
                                     {
                                         loopState.Stop();
                                         return;
@@ -128,7 +130,12 @@ namespace ValteMex.Diagnostics.Extensions
 
                                     Task.OnStoringFile(this, file.Value);
                                     zipOutputStream.PutNextEntry(new ZipEntry(file.Key) { DateTime = File.GetLastWriteTime(file.Value) });
-                                    source.CopyTo(zipOutputStream);
+                                    if (!CopyUntilStopped(source, zipOutputStream, stopped.Token))
+                                    {
+                                        loopState.Stop();
+                                        return;
+                                    }
+
                                     zipOutputStream.CloseEntry();
                                 }
                             }
@@ -139,17 +146,15 @@ namespace ValteMex.Diagnostics.Extensions
                         Log.Error($"Task {task.Description} failed.", e);
                     }
 
-                    lock (properties)
-                    {
-                        object finished;
-                        properties[FinishedTaskCountProperty] = properties.TryGetValue(FinishedTaskCountProperty, out finished) ? (int)finished + 1 : 1;
-                    }
+                    lock (properties) properties[FinishedTaskCountProperty] = GetFinishedTaskCount(properties) + 1;
                     OnRunTasksStatusChanged(task.Description, true, properties);
                 });
             }
             finally
             {
-                lock (zipOutputStream) closed = true;
+                stopped.Cancel();
+                // Waits for the task storing a file to see the stop.
+                lock (zipOutputStream) { }
             }
 
             if (ProgressInfo != null && GetFinishedTaskCount(properties) >= ProgressInfo.TotalTaskCount)
@@ -170,6 +175,19 @@ namespace ValteMex.Diagnostics.Extensions
                 object finished;
                 return properties.TryGetValue(FinishedTaskCountProperty, out finished) ? (int)finished : 0;
             }
+        }
+
+        private static bool CopyUntilStopped(Stream source, Stream target, CancellationToken stop)
+        {
+            var buffer = new byte[81920];
+            int read;
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                if (stop.IsCancellationRequested) return false;
+                target.Write(buffer, 0, read);
+            }
+
+            return true;
         }
 
         /// <summary>

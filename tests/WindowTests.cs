@@ -104,11 +104,11 @@ namespace ValteMex.Diagnostics.Tests
             {
                 folder.WriteDefinition("<group description='Big'><task description='Big'><files folder='data' pattern='*.bin' /></task></group>");
                 var random = new System.Random(1);
+                Directory.CreateDirectory(Path.Combine(folder.Path, "data"));
                 for (var i = 0; i < 4; i++)
                 {
                     var data = new byte[16 * 1024 * 1024];
                     random.NextBytes(data);
-                    Directory.CreateDirectory(Path.Combine(folder.Path, "data"));
                     File.WriteAllBytes(Path.Combine(folder.Path, "data", i + ".bin"), data);
                 }
 

@@ -21,7 +21,6 @@ namespace LeapFileDropService
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _storageFolder;
         private readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
-        private readonly Thread _thread;
 
         /// <summary>
         /// Listens on the prefix, such as "http://127.0.0.1:18080/", and stores each transfer in a
@@ -32,8 +31,7 @@ namespace LeapFileDropService
             _storageFolder = storageFolder;
             _listener.Prefixes.Add(prefix);
             _listener.Start();
-            _thread = new Thread(Serve) { IsBackground = true };
-            _thread.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
         }
 
         public static void Main(string[] args)

@@ -96,7 +96,7 @@ namespace ValteMex.Diagnostics
             var index = args.Name.IndexOf(',');
             // Names with no comma, or starting with one, are not resolved here.
             if (index <= 0)
-                throw new Exception("Unable to resolve further.");
+                return null;
 
 
             var assemblyName = args.Name.Substring(0, index);
@@ -105,7 +105,7 @@ namespace ValteMex.Diagnostics
             if (!File.Exists(targetFileName))
             {
                 Log.Info($"No file by the name {targetFileName} in plugin folder.");
-                throw new Exception($"No file by the name {targetFileName} in plugin folder.");
+                return null;
             }
 
 
@@ -196,6 +196,10 @@ namespace ValteMex.Diagnostics
         {
             foreach (var removeTasks in taskNamesList)
             {
+                // Names that are not switches are ignored, as IncludeTasks ignores unknown names.
+                if (!excludeArgs.ContainsKey(removeTasks))
+                    continue;
+
                 // Matches descriptions containing "pending windows" in any letter case. Tasks
                 // without a description are never excluded by this switch.
                 if (removeTasks == "-nopend")

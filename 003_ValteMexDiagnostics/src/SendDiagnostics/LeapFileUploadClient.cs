@@ -98,7 +98,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
         [DllImport(@"urlmon.dll", CharSet = CharSet.Auto)]
         private static extern uint FindMimeFromData(uint pBC, [MarshalAs(UnmanagedType.LPStr)] string pwzUrl,
             [MarshalAs(UnmanagedType.LPArray)] byte[] pBuffer, uint cbSize,
-            [MarshalAs(UnmanagedType.LPStr)] string pwzMimeProposed, uint dwMimeFlags, out uint ppwzMimeOut,
+            [MarshalAs(UnmanagedType.LPStr)] string pwzMimeProposed, uint dwMimeFlags, out IntPtr ppwzMimeOut,
             uint dwReserverd);
 
         /// <summary>
@@ -618,9 +618,9 @@ namespace ValteMex.Diagnostics.SendDiagnostics
 
             try
             {
-                uint ptrMimeProp = 0;
+                IntPtr ptrMimeProp;
                 FindMimeFromData(0, null, buffer, 256, null, 0, out ptrMimeProp, 0);
-                ptrMimeOut = new IntPtr(ptrMimeProp);
+                ptrMimeOut = ptrMimeProp;
                 string mimeOut = Marshal.PtrToStringUni(ptrMimeOut);
 
                 Log.Debug($"LeapFileUploadClient::GetMimeFromFile: Successfully retrieved mime type: {mimeOut}. File: {filename}.");

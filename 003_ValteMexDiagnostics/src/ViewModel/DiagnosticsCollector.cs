@@ -121,6 +121,7 @@ namespace ValteMex.Diagnostics.ViewModel
                 if (progress != null)
                     progress.CancelCommand.Execute(null);
 
+                ValteMex.Diagnostics.Extensions.Task.EngineRunStoringStatusChanged -= Task_EngineRunStoringStatusChanged;
                 _engine.Dispose();
             }
         }

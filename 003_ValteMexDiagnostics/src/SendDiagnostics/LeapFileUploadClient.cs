@@ -618,9 +618,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
 
             try
             {
-                IntPtr ptrMimeProp;
-                FindMimeFromData(0, null, buffer, 256, null, 0, out ptrMimeProp, 0);
-                ptrMimeOut = ptrMimeProp;
+                FindMimeFromData(0, null, buffer, 256, null, 0, out ptrMimeOut, 0);
                 string mimeOut = Marshal.PtrToStringUni(ptrMimeOut);
 
                 Log.Debug($"LeapFileUploadClient::GetMimeFromFile: Successfully retrieved mime type: {mimeOut}. File: {filename}.");

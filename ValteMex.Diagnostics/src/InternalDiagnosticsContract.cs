@@ -81,7 +81,7 @@ namespace ValteMex.Diagnostics
                 {
                     var groupModel = new DataCollectionOption()
                     {
-                        Name = @group.Description,
+                        Name = group.Description,
                         Tasks = new List<DataCollectionOptionTask>()
                     };
 
@@ -91,7 +91,7 @@ namespace ValteMex.Diagnostics
 
                         groupModel.Tasks.Add(new DataCollectionOptionTask()
                         {
-                            Name = @task.Description,
+                            Name = task.Description,
                             Categories = task.Categories.ToList(),
                             IsChecked = task.ShouldExecute,
                         });

@@ -46,10 +46,10 @@ namespace ValteMex.Diagnostics.View
         private static bool IsValidWebUri(string uri)
         {
             if (!Uri.IsWellFormedUriString(uri, UriKind.Absolute)) return false;
-            Uri path;
-            if (!Uri.TryCreate(uri, UriKind.Absolute, out path)) return false;
+            Uri parsedUri;
+            if (!Uri.TryCreate(uri, UriKind.Absolute, out parsedUri)) return false;
             // Only http and https pass; file, mailto and every other scheme are refused.
-            return (path.Scheme == Uri.UriSchemeHttp) || (path.Scheme == Uri.UriSchemeHttps);
+            return (parsedUri.Scheme == Uri.UriSchemeHttp) || (parsedUri.Scheme == Uri.UriSchemeHttps);
         }
 
         public static bool OpenWebUri(string uri)

@@ -14,10 +14,10 @@ namespace ValteMex.Diagnostics.View
         {
             // Disposes the view model when the window closes, then clears it so bindings let it
             // go.
-            var idc = DataContext as IDisposable;
-            if (idc != null)
+            var disposable = DataContext as IDisposable;
+            if (disposable != null)
             {
-                idc.Dispose();
+                disposable.Dispose();
                 DataContext = null;
             }
 

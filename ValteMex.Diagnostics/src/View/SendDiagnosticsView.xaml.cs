@@ -36,10 +36,10 @@ namespace ValteMex.Diagnostics.View
 
             UserEmailAddressTextBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
 
-            var v = new EmailAddressValidator();
+            var emailAddressValidator = new EmailAddressValidator();
             // The confirmation is pushed only when the address itself is valid, so it is checked
             // against a usable address.
-            if (v.Validate(UserEmailAddressTextBox.GetBindingExpression(TextBox.TextProperty), null) ==
+            if (emailAddressValidator.Validate(UserEmailAddressTextBox.GetBindingExpression(TextBox.TextProperty), null) ==
                 ValidationResult.ValidResult)
                 ConfirmEmailAddressTextBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             NetSuiteCaseIdTextBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();

@@ -48,15 +48,15 @@ namespace ValteMex.Diagnostics.ViewModel
 				if (tasks == null) return;
 				// Only selected tasks are written. On load, absence from the file means the task
 				// is not selected.
-				var shouldExecute = tasks.Where(t => t.ShouldExecute);
-				var roow = new XElement("configuration");
-				foreach (var task in shouldExecute)
+				var selectedTasks = tasks.Where(t => t.ShouldExecute);
+				var root = new XElement("configuration");
+				foreach (var task in selectedTasks)
 				{
-					roow.Add(new XElement(TaskElementName,
+					root.Add(new XElement(TaskElementName,
 						new XAttribute(DescriptionAttributeName, task.Description), new XAttribute(CategoryAttributeName, task.CategoryTag)));
 				}
 
-				var xDocument = new XDocument(roow);
+				var xDocument = new XDocument(root);
 				xDocument.Save(ConfigFilePath);
 			}
 			catch (Exception e)
@@ -70,12 +70,12 @@ namespace ValteMex.Diagnostics.ViewModel
 			try
 			{
 				Log.Info(String.Format("Loading diagnostics data selection state from '{0}' file.", ConfigFilePath));
-				var roow = GetConfigurationDocument();
+				var document = GetConfigurationDocument();
 				// No file or an unreadable file leaves every task at its current state, which is
 				// the default all-selected state.
-				if (roow == null || roow.Root == null || tasks == null) return;
+				if (document == null || document.Root == null || tasks == null) return;
 
-				var shouldExecuteTasks = roow.Root.Elements(TaskElementName).ToArray();
+				var shouldExecuteTasks = document.Root.Elements(TaskElementName).ToArray();
 				foreach (var task in tasks)
 				{
 					var taskElement = shouldExecuteTasks.FirstOrDefault(t=>IsTaskSelected(t, task));

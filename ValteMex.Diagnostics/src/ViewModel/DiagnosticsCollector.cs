@@ -168,11 +168,11 @@ namespace ValteMex.Diagnostics.ViewModel
             {
                 var tempFolderPath = Path.GetTempPath();
 
-                var commentedFilePath = Path.Combine(tempFolderPath, CommentsFileName);
+                var commentsFilePath = Path.Combine(tempFolderPath, CommentsFileName);
 
-                File.WriteAllText(commentedFilePath, applicableComment);
+                File.WriteAllText(commentsFilePath, applicableComment);
 
-                return commentedFilePath;
+                return commentsFilePath;
             }
             catch (Exception e)
             {

@@ -190,8 +190,8 @@ namespace ValteMex.Diagnostics.ViewModel
                                         {
                                             // Modal: blocks until the send dialog closes. The
                                             // dialog receives the full archive path.
-                                            var appHelpId = new SendDiagnosticsView(_godViewModel.FileName);
-                                            appHelpId.ShowDialog();
+                                            var sendDiagnosticsView = new SendDiagnosticsView(_godViewModel.FileName);
+                                            sendDiagnosticsView.ShowDialog();
                                         });
             }
         }

@@ -153,10 +153,10 @@ namespace ValteMex.Diagnostics.ViewModel
                 TaskDetails = GetTaskProgressCaption(args);
             }
 
-            var showArgs = e.UserState as StoringFileStatusChangedEventArgs;
-            if (showArgs != null)
+            var storingArgs = e.UserState as StoringFileStatusChangedEventArgs;
+            if (storingArgs != null)
             {
-                StoringDetails = GetStoringProgressCaption(showArgs.Description);
+                StoringDetails = GetStoringProgressCaption(storingArgs.Description);
             }
         }
 
@@ -167,7 +167,7 @@ namespace ValteMex.Diagnostics.ViewModel
         }
 
         /// <summary>
-        /// Started groups are tracked by description, and a finish for an unknown description is
+        /// Started tasks are tracked by description, and a finish for an unknown description is
         /// ignored. List.Remove drops only the first match, so a duplicate description stays listed
         /// until it finishes again. With 8 running, the newest 5 are shown plus a line carrying the
         /// count 3.
@@ -178,27 +178,27 @@ namespace ValteMex.Diagnostics.ViewModel
 
             if (args != null)
             {
-                var currentGroup = args.Description;
+                var currentTask = args.Description;
 
                 lock (_runningTasksLock)
                 {
                     if (!args.Finished)
                     {
-                        _runningTasks.Add(currentGroup);
+                        _runningTasks.Add(currentTask);
                     }
-                    else if (args.Finished && _runningTasks.Contains(currentGroup))
+                    else if (args.Finished && _runningTasks.Contains(currentTask))
                     {
-                        _runningTasks.Remove(currentGroup);
+                        _runningTasks.Remove(currentTask);
                     }
 
-                    var runningTasksToDisplay = _runningTasks.Count > 5 ? _runningTasks.Count - 5 : 0;
+                    var hiddenRunningTasksCount = _runningTasks.Count > 5 ? _runningTasks.Count - 5 : 0;
 
-                    var runningTasks = _runningTasks.Skip(runningTasksToDisplay).ToList();
+                    var runningTasks = _runningTasks.Skip(hiddenRunningTasksCount).ToList();
 
-                    if (runningTasksToDisplay > 0)
+                    if (hiddenRunningTasksCount > 0)
                     {
                         runningTasks.Add(string.Format(Resources.Diagnostics_Progress_More_Running_Task,
-                            runningTasksToDisplay));
+                            hiddenRunningTasksCount));
                     }
 
                     currentProgress = runningTasks.Any() ? string.Join(Environment.NewLine, runningTasks) : string.Empty;

@@ -109,8 +109,7 @@ namespace ValteMex.Diagnostics
             }
 
 
-            var targetAssembly = Assembly.LoadFile(targetFileName);
-            return targetAssembly;
+            return Assembly.LoadFile(targetFileName);
         }
 
         private static DiagnosticsEngine CreateDiagnosticsEngine()
@@ -164,8 +163,7 @@ namespace ValteMex.Diagnostics
                     }   
                 }
 
-                var message = string.Format("Diagnostics will be generated to {0}, ignoring log files older than {1} days.", engine.OutputZipFile, ignoreLogFilesOlderThanDays);
-                Log.Info(message);
+                Log.Info(string.Format("Diagnostics will be generated to {0}, ignoring log files older than {1} days.", engine.OutputZipFile, ignoreLogFilesOlderThanDays));
 
                 // Run the tasks.
                 engine.RunTasks(ignoreLogFilesOlderThanDays);

@@ -351,7 +351,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
 
                 // The response body is only logged. Error statuses make GetResponse throw, and the
                 // caller receives that exception's Status.
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 {
                     using (var responseStream = response.GetResponseStream())
                     {
@@ -361,9 +361,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
                             return WebExceptionStatus.UnknownError;
                         }
 
-                        var sr = new StreamReader(responseStream);
-
-                        string responseContent = sr.ReadToEnd();
+                        string responseContent = new StreamReader(responseStream).ReadToEnd();
 
                         Log.Debug($"LeapFileUploadClient::PostFiles: Response has been retrieved successfully. Response: {responseContent}.");
                     }
@@ -429,7 +427,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
 
                 Log.Debug("LeapFileUploadClient::PostUserData: Wrote request successfully. Preparing to get the response.");
 
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 {
                     using (var responseStream = response.GetResponseStream())
                     {
@@ -439,9 +437,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
                             return WebExceptionStatus.UnknownError;
                         }
 
-                        var sr = new StreamReader(responseStream);
-
-                        string responseContent = sr.ReadToEnd();
+                        string responseContent = new StreamReader(responseStream).ReadToEnd();
 
                         Log.Debug($"LeapFileUploadClient::PostUserData: Response has been retrieved successfully. Response: {responseContent}.");
                     }
@@ -494,7 +490,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
 
                 Log.Debug("LeapFileUploadClient::PostSubmitEmailAddress: Wrote request successfully. Preparing to get the response.");
 
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 {
                     using (var responseStream = response.GetResponseStream())
                     {
@@ -504,9 +500,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
                             return WebExceptionStatus.UnknownError;
                         }
 
-                        var sr = new StreamReader(responseStream);
-
-                        string responseContent = sr.ReadToEnd();
+                        string responseContent = new StreamReader(responseStream).ReadToEnd();
 
                         Log.Debug($"LeapFileUploadClient::PostSubmitEmailAddress: Response has been retrieved successfully. Response: {responseContent}.");
                     }

@@ -47,9 +47,7 @@ namespace ValteMex.Diagnostics.Validation
             {
                 var source = expression.DataItem;
                 var propertyName = expression.ParentBinding.Path.Path;
-                var result = source.GetType().GetProperty(propertyName).GetValue(source);
-
-                return result;
+                return source.GetType().GetProperty(propertyName).GetValue(source);
             }
             else
             {

@@ -38,9 +38,8 @@ namespace ValteMex.Diagnostics.View
 
         static void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            var result = OpenWebUri(e.Uri.AbsoluteUri);
             // A rejected URI stays unhandled, so other navigation handlers can still act on it.
-            e.Handled = result;
+            e.Handled = OpenWebUri(e.Uri.AbsoluteUri);
         }
 
         private static bool IsValidWebUri(string uri)

@@ -20,8 +20,7 @@ namespace ValteMex.Diagnostics.View
 
         private void SendDiagnosticsView_OnLoaded(object sender, RoutedEventArgs e)
         {
-            var w = Application.Current;
-            var mainWindow = w.MainWindow;
+            var mainWindow = Application.Current.MainWindow;
             // Centres this window over the main window; ActualWidth and ActualHeight are only
             // measured once the window has loaded.
             Left = mainWindow.Left + (mainWindow.Width - ActualWidth)/2;

@@ -356,10 +356,8 @@ namespace ValteMex.Diagnostics.ViewModel
 
 			// An exact match on the stored days wins. Otherwise the default is the first option
 			// with Days >= 5, which is 5 in the current list.
-			var logSkipOption = _logSkipOptions.FirstOrDefault(o => o.Days == days)
-			                    ?? _logSkipOptions.First(o => o.Days >= DefaultSkipLogFileDays);
-
-			return logSkipOption;
+			return _logSkipOptions.FirstOrDefault(o => o.Days == days)
+			       ?? _logSkipOptions.First(o => o.Days >= DefaultSkipLogFileDays);
 		}
 
 		private static int ReadSkipLogFilesOlderThanDaysValue()

@@ -56,8 +56,7 @@ namespace ValteMex.Diagnostics.ViewModel
 						new XAttribute(DescriptionAttributeName, task.Description), new XAttribute(CategoryAttributeName, task.CategoryTag)));
 				}
 
-				var xDocument = new XDocument(root);
-				xDocument.Save(ConfigFilePath);
+				new XDocument(root).Save(ConfigFilePath);
 			}
 			catch (Exception e)
 			{

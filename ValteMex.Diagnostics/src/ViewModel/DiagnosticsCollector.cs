@@ -166,9 +166,7 @@ namespace ValteMex.Diagnostics.ViewModel
 
             try
             {
-                var tempFolderPath = Path.GetTempPath();
-
-                var commentsFilePath = Path.Combine(tempFolderPath, CommentsFileName);
+                var commentsFilePath = Path.Combine(Path.GetTempPath(), CommentsFileName);
 
                 File.WriteAllText(commentsFilePath, applicableComment);
 
@@ -195,8 +193,7 @@ namespace ValteMex.Diagnostics.ViewModel
 
                 if (Attachments != null && Attachments.Any())
                 {
-                    var uniqueAttachments = GetUniqueAttachments(Attachments);
-                    foreach (var attachment in uniqueAttachments)
+                    foreach (var attachment in GetUniqueAttachments(Attachments))
                         tasks.Add(new AttachmentCopyTask(attachment.Value, attachment.Key));
                 }
 

@@ -227,10 +227,7 @@ namespace ValteMex.Diagnostics.ViewModel
         /// </summary>
         public void GatherInfo()
         {
-            var fileInfo = new FileInfo(_godViewModel.FileName);
-            var fileSize = fileInfo.Length;
-
-            SizeInfo = GetSizeInfo(fileSize);
+            SizeInfo = GetSizeInfo(new FileInfo(_godViewModel.FileName).Length);
 
             var dispatcher = Dispatcher.CurrentDispatcher;
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 
 using ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 
 using ValteMex.Diagnostics.Contract;
 using ValteMex.Diagnostics.Extensions;
@@ -60,7 +61,7 @@ namespace ValteMex.Diagnostics
                 {
                     using (var zsOut = new ZipOutputStream(diagnosticsOut))
                     {
-                        zsOut.SetLevel(9);
+                        zsOut.SetLevel(Deflater.BEST_COMPRESSION);
                         // Zip64 extensions are never written, so the archive must stay within the
                         // classic zip size limits.
                         zsOut.UseZip64 = UseZip64.Off;

@@ -68,8 +68,7 @@ namespace ValteMex.Diagnostics.SendDiagnostics
 
         private const string SwUploadFileInputNameTemplate = "file{0}";
         /// <summary>
-        /// This must match the boundary literal used in PostFiles. The body lines add two leading
-        /// hyphens to it, as multipart requires.
+        /// The body lines add two leading hyphens to it, as multipart requires.
         /// </summary>
         private const string SwUploadFileBoundaryTemplate = "----WebKitFormBoundary7MA4YWxkTrZu0gW";
 
@@ -224,8 +223,8 @@ namespace ValteMex.Diagnostics.SendDiagnostics
         {
             Log.Info($"LeapFileUploadClient::PostFiles: Uploading files through leapfile. Files to upload could: {pathsToFiles.Length}.");
 
-            byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes("\r\n------WebKitFormBoundary7MA4YWxkTrZu0gW\r\n");
-            byte[] boundaryEndBytes = System.Text.Encoding.ASCII.GetBytes("\r\n------WebKitFormBoundary7MA4YWxkTrZu0gW--\r\n");
+            byte[] boundarybytes = System.Text.Encoding.ASCII.GetBytes($"\r\n--{SwUploadFileBoundaryTemplate}\r\n");
+            byte[] boundaryEndBytes = System.Text.Encoding.ASCII.GetBytes($"\r\n--{SwUploadFileBoundaryTemplate}--\r\n");
 
             string contentType = $"multipart/form-data; boundary={SwUploadFileBoundaryTemplate}";
 

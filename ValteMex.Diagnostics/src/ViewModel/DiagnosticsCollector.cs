@@ -34,7 +34,7 @@ namespace ValteMex.Diagnostics.ViewModel
         public DiagnosticsCollector(DiagnosticsEngine engine) : this()
         {
             _engine = engine;
-            MaxLogDays = 5;
+            MaxLogDays = App.DefaultIgnoreLogFilesOlderThanDays;
             _currentPage = new Configuration(this);
             _engine.RunTasksStatusChanged += engine_RunTasksStatusChanged;
             ValteMex.Diagnostics.Extensions.Task.EngineRunStoringStatusChanged += Task_EngineRunStoringStatusChanged;

@@ -14,7 +14,7 @@ namespace ValteMex.Diagnostics.Validation
     {
         public override ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo)
         {
-            object boundValue = GetBoundValue(value);
+            object boundValue = NameValidator.GetBoundValue(value);
             ValidationResult result = null;
 
             // A bound value that is not a sequence of FileInfo becomes null here and is reported
@@ -39,20 +39,6 @@ namespace ValteMex.Diagnostics.Validation
             }
 
             return result;
-        }
-
-        private object GetBoundValue(object value)
-        {
-            if (value is System.Windows.Data.BindingExpression expression)
-            {
-                var source = expression.DataItem;
-                var propertyName = expression.ParentBinding.Path.Path;
-                return source.GetType().GetProperty(propertyName).GetValue(source);
-            }
-            else
-            {
-                return value;
-            }
         }
     }
 }
